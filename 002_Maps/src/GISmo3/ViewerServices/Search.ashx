@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" Class="Maps.GISmo3.ViewerServices.Search" %>

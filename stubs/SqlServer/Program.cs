@@ -188,11 +188,8 @@ class TdsSession(TcpClient client, string pgConnection)
     {
         var r = new BinaryReader(new MemoryStream(payload), Encoding.Unicode);
         r.BaseStream.Position = r.ReadInt32();
-        int nameLength = r.ReadUInt16();
-        if (nameLength == 0xFFFF)
-            throw new NotSupportedException("Procedures called by id are not served");
         var quote = new NpgsqlCommandBuilder();
-        var procedure = string.Join(".", ReadUnicode(r, nameLength).Split('.').Select(quote.QuoteIdentifier));
+        var procedure = string.Join(".", ReadUnicode(r, r.ReadUInt16()).Split('.').Select(quote.QuoteIdentifier));
         r.ReadUInt16();
         var command = new NpgsqlCommand { Connection = connection };
         var arguments = new List<string>();
@@ -212,6 +209,7 @@ class TdsSession(TcpClient client, string pgConnection)
 
     static string ReadUnicode(BinaryReader r, int chars) => Encoding.Unicode.GetString(r.ReadBytes(chars * 2));
 
+    // The handlers send INTN 4 and VARCHAR of at most 8000 bytes (nginx takes no longer query string).
     static object ReadValue(BinaryReader r)
     {
         byte type = r.ReadByte();
@@ -219,36 +217,16 @@ class TdsSession(TcpClient client, string pgConnection)
         {
             case 0x26: // INTN
                 r.ReadByte();
-                byte length = r.ReadByte();
-                return length switch { 0 => null, 1 => r.ReadByte(), 2 => r.ReadInt16(), 4 => r.ReadInt32(), _ => r.ReadInt64() };
+                return r.ReadByte() == 0 ? null : r.ReadInt32();
             case 0xA7: // BIGVARCHAR
-            case 0xE7: // NVARCHAR
-                int maxLength = r.ReadUInt16();
+                r.ReadUInt16();
                 r.ReadBytes(Collation.Length);
-                var bytes = maxLength == 0xFFFF ? ReadPlp(r) : ReadShortBytes(r);
-                if (bytes == null)
-                    return null;
-                // VARCHAR comes in the collation's code page, 1252 here; Latin-1 decodes it but for 0x80-0x9F.
-                return type == 0xE7 ? Encoding.Unicode.GetString(bytes) : Encoding.Latin1.GetString(bytes);
+                int length = r.ReadUInt16();
+                // In the collation's code page, 1252 here; Latin-1 decodes it but for 0x80-0x9F.
+                return length == 0xFFFF ? null : Encoding.Latin1.GetString(r.ReadBytes(length));
             default:
                 throw new NotSupportedException($"Parameters of TDS type 0x{type:X2} are not served");
         }
-    }
-
-    static byte[] ReadShortBytes(BinaryReader r)
-    {
-        int length = r.ReadUInt16();
-        return length == 0xFFFF ? null : r.ReadBytes(length);
-    }
-
-    static byte[] ReadPlp(BinaryReader r)
-    {
-        if (r.ReadUInt64() == ulong.MaxValue)
-            return null;
-        var bytes = new MemoryStream();
-        for (int chunk = r.ReadInt32(); chunk != 0; chunk = r.ReadInt32())
-            bytes.Write(r.ReadBytes(chunk));
-        return bytes.ToArray();
     }
 
     // Integers go out as INTN 4, doubles as FLTN 8, everything else as NVARCHAR(4000).

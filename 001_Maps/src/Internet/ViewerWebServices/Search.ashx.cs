@@ -176,11 +176,11 @@ namespace Maps.Internet.ViewerWebServices
                         searchkey = reader.GetString(0),
                         searchclass = reader.GetString(1),
                         keydescription = reader.GetString(5),
-                        x = (double)reader.GetDouble(6),
-                        y = (double)reader.GetDouble(7),
-                        outSR = (int)reader.GetInt32(8),
-                        longitude = (double)reader.GetDouble(9),
-                        latitude = (double)reader.GetDouble(10)
+                        x = reader.GetDouble(6),
+                        y = reader.GetDouble(7),
+                        outSR = reader.GetInt32(8),
+                        longitude = reader.GetDouble(9),
+                        latitude = reader.GetDouble(10)
                     };
 
                     Maps.Search.DataModel.SearchResult searchResult =

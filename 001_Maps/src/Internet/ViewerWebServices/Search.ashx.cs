@@ -7,6 +7,7 @@ using System.Runtime.Serialization.Json;
 using System.Text;
 using System.Web;
 using System.Web.Script.Serialization;
+using Maps.Search.DataModel;
 
 namespace Maps.Internet.ViewerWebServices
 {
@@ -135,10 +136,10 @@ namespace Maps.Internet.ViewerWebServices
 
 
 
-        private List<Maps.Search.DataModel.SearchResult> getSearchResults(String searchterm, String searchclass, int searchlimit, String searchextent, String searchextenttype, String searchgeotag)
+        private List<SearchResult> getSearchResults(String searchterm, String searchclass, int searchlimit, String searchextent, String searchextenttype, String searchgeotag)
         {
 
-            List<Maps.Search.DataModel.SearchResult> projResults = new List<Maps.Search.DataModel.SearchResult>();
+            List<SearchResult> projResults = new List<SearchResult>();
             // A null term returns an empty list without opening a connection, so no placeholder
             // row is added. An empty-string term still runs the query.
             if (searchterm == null)
@@ -171,8 +172,8 @@ namespace Maps.Internet.ViewerWebServices
                     // Columns are read by position: 0 key, 1 class, 4 label, 5 description, 6 and
                     // 7 x and y, 8 spatial reference, 9 longitude, 10 latitude. Columns 2 and 3
                     // are not read, and a NULL in any column read throws.
-                    Maps.Search.DataModel.SearchResultDetail searchResultDetail =
-    new Maps.Search.DataModel.SearchResultDetail() {
+                    SearchResultDetail searchResultDetail =
+                        new SearchResultDetail() {
                         searchkey = reader.GetString(0),
                         searchclass = reader.GetString(1),
                         keydescription = reader.GetString(5),
@@ -183,8 +184,8 @@ namespace Maps.Internet.ViewerWebServices
                         latitude = reader.GetDouble(10)
                     };
 
-                    Maps.Search.DataModel.SearchResult searchResult =
-                        new Maps.Search.DataModel.SearchResult() {
+                    SearchResult searchResult =
+                        new SearchResult() {
                             label = reader.GetString(4),
                             value = searchResultDetail
                         };
@@ -195,15 +196,15 @@ namespace Maps.Internet.ViewerWebServices
 
                 // Sorting happens in memory after all rows are read, so the procedure's own row
                 // order does not matter. The placeholder is added after sorting.
-                projResults = projResults.OrderBy(o => o.label).ToList<Maps.Search.DataModel.SearchResult>();
+                projResults = projResults.OrderBy(o => o.label).ToList();
 
                 // With a non-null term the list is never empty. No rows yield one placeholder
                 // whose key and description are "No Matching Results", with an empty label and
                 // outSR 0.
                 if (projResults.Count == 0)
                 {
-                    Maps.Search.DataModel.SearchResultDetail searchResultDetail =
-new Maps.Search.DataModel.SearchResultDetail() {
+                    SearchResultDetail searchResultDetail =
+                        new SearchResultDetail() {
                         searchkey = "No Matching Results",
                         searchclass = "",
                         keydescription = "No Matching Results",
@@ -212,8 +213,8 @@ new Maps.Search.DataModel.SearchResultDetail() {
                         outSR = 0
                     };
 
-                    Maps.Search.DataModel.SearchResult searchResult =
-                        new Maps.Search.DataModel.SearchResult() {
+                    SearchResult searchResult =
+                        new SearchResult() {
                             label = "",
                             value = searchResultDetail
                         };
@@ -338,11 +339,11 @@ new Maps.Search.DataModel.SearchResultDetail() {
         private void GenerateHtml(HttpContext context, String searchterm, String searchclass, int searchlimit, String searchextent, String searchextenttype, String searchgeotag)
         {
 
-            List<Maps.Search.DataModel.SearchResult> searchResult;
+            List<SearchResult> searchResult;
             searchResult = getSearchResults(searchterm, searchclass, searchlimit, searchextent, searchextenttype, searchgeotag);
             StringBuilder sb = new StringBuilder();
 
-            foreach (Maps.Search.DataModel.SearchResult result in searchResult)
+            foreach (SearchResult result in searchResult)
             {
                 sb.Append("<tr>");
                 sb.Append("<td>outSR:").Append(result.value.outSR.ToString()).Append("</td>");
@@ -372,9 +373,9 @@ new Maps.Search.DataModel.SearchResultDetail() {
             // from the DataMember properties.
             context.Response.ContentType = "application/json";
             context.Response.ContentEncoding = Encoding.UTF8;
-            List<Maps.Search.DataModel.SearchResult> searchResult = getSearchResults(searchterm, searchclass, searchlimit, searchextent, searchextenttype, searchgeotag);
+            List<SearchResult> searchResult = getSearchResults(searchterm, searchclass, searchlimit, searchextent, searchextenttype, searchgeotag);
 
-            DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(List<Maps.Search.DataModel.SearchResult>));
+            DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(List<SearchResult>));
             ser.WriteObject(context.Response.OutputStream, searchResult);
 
         }
@@ -394,7 +395,7 @@ new Maps.Search.DataModel.SearchResultDetail() {
             context.Response.ContentType = "application/json";
             context.Response.ContentEncoding = Encoding.UTF8;
 
-            List<Maps.Search.DataModel.SearchResult> searchResults = getSearchResults(searchterm, searchclass, searchlimit, searchextent, searchextenttype, searchgeotag);
+            List<SearchResult> searchResults = getSearchResults(searchterm, searchclass, searchlimit, searchextent, searchextenttype, searchgeotag);
 
             JavaScriptSerializer s = new JavaScriptSerializer();
             // Unlike plain JSON, the array is wrapped in an object and a call: callback=cb gives

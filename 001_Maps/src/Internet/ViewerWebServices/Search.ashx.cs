@@ -139,12 +139,12 @@ namespace Maps.Internet.ViewerWebServices
         private List<SearchResult> getSearchResults(String searchterm, String searchclass, int searchlimit, String searchextent, String searchextenttype, String searchgeotag)
         {
 
-            List<SearchResult> projResults = new List<SearchResult>();
+            List<SearchResult> results = new List<SearchResult>();
             // A null term returns an empty list without opening a connection, so no placeholder
             // row is added. An empty-string term still runs the query.
             if (searchterm == null)
             {
-                return projResults;
+                return results;
             }
 
             string connectString = ConfigurationManager.ConnectionStrings["ViewerSettings"].ConnectionString;
@@ -190,18 +190,18 @@ namespace Maps.Internet.ViewerWebServices
                             value = searchResultDetail
                         };
 
-                    projResults.Add(searchResult);
+                    results.Add(searchResult);
 
                 }
 
                 // Sorting happens in memory after all rows are read, so the procedure's own row
                 // order does not matter. The placeholder is added after sorting.
-                projResults = projResults.OrderBy(o => o.label).ToList();
+                results = results.OrderBy(o => o.label).ToList();
 
                 // With a non-null term the list is never empty. No rows yield one placeholder
                 // whose key and description are "No Matching Results", with an empty label and
                 // outSR 0.
-                if (projResults.Count == 0)
+                if (results.Count == 0)
                 {
                     SearchResultDetail searchResultDetail =
                         new SearchResultDetail() {
@@ -219,7 +219,7 @@ namespace Maps.Internet.ViewerWebServices
                             value = searchResultDetail
                         };
 
-                    projResults.Add(searchResult);
+                    results.Add(searchResult);
                 }
 
                 reader.Close();
@@ -229,7 +229,7 @@ namespace Maps.Internet.ViewerWebServices
             {
                 throw ex;
             }
-            return projResults;
+            return results;
         }
 
 

@@ -1,4 +1,4 @@
-using System.Runtime.Serialization.Json;
+using System.Runtime.Serialization;
 
 namespace Maps.Search.DataModel
 {
@@ -6,12 +6,12 @@ namespace Maps.Search.DataModel
     /// Shape written to JSON clients: a display label plus a detail record, serialized by
     /// DataContractJsonSerializer on the json path and by JavaScriptSerializer on the pjson path.
     /// </summary>
-    [System.Runtime.Serialization.DataContract]
+    [DataContract]
     public class SearchResult
     {
-        [System.Runtime.Serialization.DataMember]
+        [DataMember]
         public string label { set; get; }
-        [System.Runtime.Serialization.DataMember]
+        [DataMember]
         public SearchResultDetail value { set; get; }
 
         /// <summary>
@@ -25,24 +25,24 @@ namespace Maps.Search.DataModel
         }
     }
 
-    [System.Runtime.Serialization.DataContract]
+    [DataContract]
     public class SearchResultDetail
     {
-        [System.Runtime.Serialization.DataMember]
+        [DataMember]
         public int outSR { set; get; }
-        [System.Runtime.Serialization.DataMember]
+        [DataMember]
         public double x { set; get; }
-        [System.Runtime.Serialization.DataMember]
+        [DataMember]
         public double y { set; get; }
-        [System.Runtime.Serialization.DataMember]
+        [DataMember]
         public double longitude { set; get; }
-        [System.Runtime.Serialization.DataMember]
+        [DataMember]
         public double latitude { set; get; }
-        [System.Runtime.Serialization.DataMember]
+        [DataMember]
         public string searchkey { set; get; }
-        [System.Runtime.Serialization.DataMember]
+        [DataMember]
         public string searchclass { set; get; }
-        [System.Runtime.Serialization.DataMember]
+        [DataMember]
         public string keydescription { set; get; }        
         
 

@@ -161,12 +161,13 @@ namespace Maps.Internet.ViewerWebServices
             cmd.Parameters.Add("@searchextenttype", System.Data.SqlDbType.VarChar).Value = searchextenttype;
             cmd.Parameters.Add("@searchgeotag", System.Data.SqlDbType.VarChar).Value = searchgeotag;
 
+            SqlDataReader reader = null;
             try
             {
 
                 conn.Open();
 
-                SqlDataReader reader = cmd.ExecuteReader();
+                reader = cmd.ExecuteReader();
                 while (reader.Read())
                 {
                     // Columns are read by position: 0 key, 1 class, 4 label, 5 description, 6 and
@@ -221,13 +222,16 @@ namespace Maps.Internet.ViewerWebServices
 
                     results.Add(searchResult);
                 }
-
-                reader.Close();
-                conn.Close();
             }
             catch (Exception ex)
             {
                 throw ex;
+            }
+            finally
+            {
+                if (reader != null)
+                    reader.Close();
+                conn.Close();
             }
             return results;
         }

@@ -147,9 +147,10 @@ namespace Maps.GISmo3.ViewerServices {
         command.Parameters.Add("@searchclass", SqlDbType.VarChar).Value = searchclass;
         command.Parameters.Add("@searchextent", SqlDbType.VarChar).Value = searchextent;
         command.Parameters.Add("@searchextenttype", SqlDbType.VarChar).Value = searchextenttype;
+        SqlDataReader reader = null;
         try {
             connection.Open();
-            SqlDataReader reader = command.ExecuteReader();
+            reader = command.ExecuteReader();
 
             while (reader.Read()) {
                 // Column positions are fixed by the procedure's result set: 0 key, 1 class, 4
@@ -171,14 +172,16 @@ namespace Maps.GISmo3.ViewerServices {
                 var result = new SearchResult { label = "", value = detail };
                 results.Add(result);
             }
-
-            // Always close the reader and connection.
-            reader.Close();
-            connection.Close();
-
         }
         catch (Exception ex) {
             throw ex;
+        }
+        finally {
+            // Always close the reader and connection.
+            if (reader != null) {
+                reader.Close();
+            }
+            connection.Close();
         }
         return results;
     }

@@ -102,7 +102,10 @@ namespace Maps.Internet.ViewerWebServices
                 }
 
                 if (!isJson && !isPJson)
+                {
                     GenerateHtml(context, searchterm, searchclass, searchlimit, searchextent, searchextenttype, searchgeotag);
+                    GenerateHtmlFooter(context);
+                }
 
 
             }

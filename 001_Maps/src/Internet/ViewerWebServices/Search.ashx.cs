@@ -251,7 +251,7 @@ namespace Maps.Internet.ViewerWebServices
             if (isJson)
             {
                 context.Response.Clear();
-                context.Response.Write("{\"error\":" + "{\"code\":" + "500" + ",\"message\":\"" + error + "\"}" + "}");
+                context.Response.Write("{\"error\":" + "{\"code\":" + "500" + ",\"message\":" + new JavaScriptSerializer().Serialize(error) + "}" + "}");
                 context.Response.End();
                 return;
             }
